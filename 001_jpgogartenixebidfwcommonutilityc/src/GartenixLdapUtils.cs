@@ -2,10 +2,12 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.DirectoryServices;
+using System.IO;
 using System.Security.Cryptography.X509Certificates;
 
 using log4net;
 
+using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Math;
 
@@ -91,6 +93,65 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
 
             GartenixX509Utils.LogExiting(ClassName, method, "Collection size = " + caCertCandidates.Count + "]");
             return caCertCandidates;
+        }
+
+        /**
+         * 証明書のCRL配布点が示すLDAPのエントリから、CRLを取得する。
+         * ディレクトリ名の配布点は設定ファイルのプロバイダURLで、ldap:// のURIの配布点はそのホストとDNで検索する。
+         * 
+         * @param argCRLDistPoint 検証対象証明書のCRL配布点
+         * @return 最初に見つかったCRLのバイナリデータ
+         * @throws FileNotFoundException CRL配布点が無い場合、もしくは、CRLが見つからない場合
+         * @throws IOException LDAP に接続できない場合
+         */
+        public byte[] GetCrlFromLdap(CrlDistPoint argCRLDistPoint)
+        {
+            string method = "GetCrlFromLdap(CrlDistPoint)";
+            GartenixX509Utils.LogEntering(ClassName, method, (argCRLDistPoint == null) ? "null" : argCRLDistPoint.ToString());
+
+            foreach (DistributionPoint dp in (argCRLDistPoint == null) ? new DistributionPoint[0] : argCRLDistPoint.GetDistributionPoints())
+            {
+                if (dp.DistributionPointName == null || dp.DistributionPointName.PointType != DistributionPointName.FullName)
+                {
+                    continue;
+                }
+                foreach (GeneralName gn in GeneralNames.GetInstance(dp.DistributionPointName.Name).GetNames())
+                {
+                    string providerUrl = defaultProviderUrl;
+                    string name = null;
+                    if (gn.TagNo == GeneralName.DirectoryName)
+                    {
+                        // ディレクトリパスの表記順（逆順）に変換する
+                        name = X509Name.GetInstance(gn.Name).ToString(true, X509Name.RFC2253Symbols);
+                    }
+                    else if (gn.TagNo == GeneralName.UniformResourceIdentifier)
+                    {
+                        providerUrl = DerIA5String.GetInstance(gn.Name).GetString();
+                        if (!providerUrl.StartsWith("ldap://", StringComparison.OrdinalIgnoreCase))
+                        {
+                            continue;
+                        }
+                        name = Uri.UnescapeDataString(new Uri(providerUrl).AbsolutePath.TrimStart('/'));
+                    }
+                    else
+                    {
+                        continue;
+                    }
+
+                    Dictionary<string, PropertyValueCollection> response = GetAttributes(providerUrl, name, new string[] {
+                             PkiCaCrl
+                    });
+                    PropertyValueCollection pvcCrl;
+                    if (response.TryGetValue(PkiCaCrl, out pvcCrl) && pvcCrl != null && pvcCrl.Count > 0)
+                    {
+                        byte[] crl = (byte[])pvcCrl[0];
+                        GartenixX509Utils.LogExiting(ClassName, method, "byte[" + crl.Length + "]");
+                        return crl;
+                    }
+                }
+            }
+
+            throw new FileNotFoundException("LDAPからCRLを取得できませんでした。CRL配布点 = " + argCRLDistPoint);
         }
 
         /**

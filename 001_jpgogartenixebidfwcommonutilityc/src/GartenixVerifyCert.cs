@@ -10,12 +10,12 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
 	/// <summary>
 	/// 利用者設定ファイルに基づいて証明書の検証を行います。
 	/// </summary>
-	public class MicVerifyCert
+	public class GartenixVerifyCert
 	{
 		/// <summary>
 		/// クラス名
 		/// </summary>
-		private const string ClassName = "MicVerifyCert";
+		private const string ClassName = "GartenixVerifyCert";
 
 		/// <summary>
 		/// ロガー
@@ -26,7 +26,7 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
 		/// コンストラクタ
 		/// </summary>
 		/// <exception cref="System.Exception">処理中に予期しない例外が発生した場合。</exception>
-		public MicVerifyCert()
+		public GartenixVerifyCert()
 		{
 			// プロパティ初期化
 			Init();
@@ -38,7 +38,7 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
 		protected void Init()
 		{
 			// ロガー定義取得
-			logger = MicResourceManager.GetLogger();
+			logger = GartenixResourceManager.GetLogger();
 		}
 
 		/// <summary>
@@ -51,20 +51,20 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
 		public bool VerifyCert(X509Certificate argCert, String argUrlPoint)
 		{
 			string methodNanme = "VerifyCert(byte[], string)";
-			MicX509Utils.LogEntering(ClassName, methodNanme, argCert.SubjectDN + ", " + argUrlPoint);
+			GartenixX509Utils.LogEntering(ClassName, methodNanme, argCert.SubjectDN + ", " + argUrlPoint);
 			
-			MicCertStore store = MicCertStore.GetInstance(argCert, argUrlPoint);
+			GartenixCertStore store = GartenixCertStore.GetInstance(argCert, argUrlPoint);
 			VerifyIssuer(argCert, store);
 
 			if (argUrlPoint == null || argUrlPoint.Trim().Length == 0)
 			{
 				// CRLのurlの設定がない場合
 				// AuthorityInfoAccessからOCSP_URLを取得する
-				if (MicX509Utils.GetOcspUrl(argCert) != null)
+				if (GartenixX509Utils.GetOcspUrl(argCert) != null)
 				{
 					// OCSPで失効情報を検索する
 					bool result = VerifyRevocationOcsp(argCert);
-					MicX509Utils.LogExiting(ClassName, methodNanme, result.ToString().ToLower());
+					GartenixX509Utils.LogExiting(ClassName, methodNanme, result.ToString().ToLower());
 					return result;
 				}
 			}
@@ -74,7 +74,7 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
 			VerifyCrlIssuer(crl, store);
 			VerifyRevocation(argCert, crl);
 
-			MicX509Utils.LogExiting(ClassName, methodNanme, "true");
+			GartenixX509Utils.LogExiting(ClassName, methodNanme, "true");
 			return true;
 		}
 
@@ -84,7 +84,7 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
 		/// <param name="argCert">証明書</param>
 		/// <param name="argCertStore">証明書格納</param>
 		/// <exception cref="System.Exception">処理中に予期しない例外が発生した場合。</exception>
-		protected void VerifyIssuer(X509Certificate argCert, MicCertStore argCertStore)
+		protected void VerifyIssuer(X509Certificate argCert, GartenixCertStore argCertStore)
 		{
 			// CA証明書
 			X509Certificate caCertificate = null;
@@ -103,11 +103,11 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
 			{
 				throw new FileNotFoundException("証明書を発行したCA証明書が見つかりません。" +
 					"Issuer = " + argCert.IssuerDN + ", " +
-					"AuthorityKeyIdentifier = " + MicX509Utils.FormatKeyIdentifier(MicX509Utils.GetKeyIdentifierOfAuthority(argCert)));
+					"AuthorityKeyIdentifier = " + GartenixX509Utils.FormatKeyIdentifier(GartenixX509Utils.GetKeyIdentifierOfAuthority(argCert)));
 			}
 
 			// 重要な鍵用途を取得する
-			bool[] criticalKeyUsage = MicX509Utils.GetCriticalKeyUsage(caCertificate);
+			bool[] criticalKeyUsage = GartenixX509Utils.GetCriticalKeyUsage(caCertificate);
 
 			// <<鍵用途のcriticalの存在チェック>>
 			if (criticalKeyUsage == null)
@@ -121,7 +121,7 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
 			else
 			{
 				// keyCertSignが設定されているか
-				if (!criticalKeyUsage[(int)MicX509Utils.KeyUsage.keyCertSign])
+				if (!criticalKeyUsage[(int)GartenixX509Utils.KeyUsage.keyCertSign])
 				{
 					throw new CertificateException("証明書を発行したCA証明書の鍵用途に、keyCertSignが設定されていません。");
 				}
@@ -158,7 +158,7 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
 		/// <param name="argCrl">CRL</param>
 		/// <param name="argCertStore">証明書格納</param>
 		/// <exception cref="System.Exception">処理中に予期しない例外が発生した場合。</exception>
-		protected void VerifyCrlIssuer(X509Crl argCrl, MicCertStore argCertStore)
+		protected void VerifyCrlIssuer(X509Crl argCrl, GartenixCertStore argCertStore)
 		{
 			// CA証明書
 			X509Certificate caCertificate = null;
@@ -177,11 +177,11 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
 			{
 				throw new FileNotFoundException("CRLを発行したCA証明書が見つかりません。" +
 					"Issuer = " + argCrl.IssuerDN + ", " +
-					"AuthorityKeyIdentifier = " + MicX509Utils.FormatKeyIdentifier(MicX509Utils.GetKeyIdentifierOfAuthority(argCrl)));
+					"AuthorityKeyIdentifier = " + GartenixX509Utils.FormatKeyIdentifier(GartenixX509Utils.GetKeyIdentifierOfAuthority(argCrl)));
 			}
 
 			// 重要な鍵用途を取得する
-			bool[] criticalKeyUsage = MicX509Utils.GetCriticalKeyUsage(caCertificate);
+			bool[] criticalKeyUsage = GartenixX509Utils.GetCriticalKeyUsage(caCertificate);
 
 			// <<鍵用途のcriticalの存在チェック>>
 			if (criticalKeyUsage == null)
@@ -195,7 +195,7 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
 			else
 			{
 				// cRLSignが設定されているか
-				if (!criticalKeyUsage[(int)MicX509Utils.KeyUsage.cRLSign])
+				if (!criticalKeyUsage[(int)GartenixX509Utils.KeyUsage.cRLSign])
 				{
 					throw new CertificateException("CRLを発行したCA証明書の鍵用途に、cRLSignが設定されていません。");
 				}

@@ -6,7 +6,7 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
 	/// <summary>
 	/// HTTPリクエスト
 	/// </summary>
-	public class MicWebClient : WebClient
+	public class GartenixWebClient : WebClient
 	{
 		/// <summary>
 		/// タイムアウト時間(ミリ秒)

@@ -13,7 +13,7 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
 	/// <summary>
 	/// MicP12ラッパーの設定読み込み処理
 	/// </summary>
-	public class MicResourceManager
+	public class GartenixResourceManager
 	{
 		/// <summary>
 		/// プロパティファイル名の定数です
@@ -34,7 +34,7 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
 		/// <summary>
 		/// 静的コンストラクタ
 		/// </summary>
-		static MicResourceManager()
+		static GartenixResourceManager()
 		{
 			// プロパティ情報取得
 			properties = GetProperties();
@@ -45,7 +45,7 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
 		/// <summary>
 		/// コンストラクタ
 		/// </summary>
-		private MicResourceManager()
+		private GartenixResourceManager()
 		{
 		}
 

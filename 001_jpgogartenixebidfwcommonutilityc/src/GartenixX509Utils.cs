@@ -12,7 +12,7 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
 	/// <summary>
 	/// MIC証明書検証共通処理
 	/// </summary>
-	public partial class MicX509Utils 
+	public partial class GartenixX509Utils 
 	{
 		/// <summary>
 		/// クラス名
@@ -22,7 +22,7 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
 		/// <summary>
 		/// MIC資源マネージャの取得
 		/// </summary>
-		private static ILog logger = MicResourceManager.GetLogger();
+		private static ILog logger = GartenixResourceManager.GetLogger();
 
 		/// <summary>
 		/// 鍵用途
@@ -179,6 +179,30 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
 		}
 
 		/// <summary>
+		/// AuthorityInfoAccessからOCSPレスポンダのURLを取得する
+		/// </summary>
+		/// <param name="argCertificate">証明書</param>
+		/// <returns>最初のOCSPレスポンダのURL、無ければnull</returns>
+		public static string GetOcspUrl(X509Certificate argCertificate)
+		{
+			// GetExtensionValueで拡張を取得する
+			DerOctetString authorityInfoAccess = (DerOctetString)argCertificate.GetExtensionValue(X509Extensions.AuthorityInfoAccess);
+			if (authorityInfoAccess == null)
+			{
+				return null;
+			}
+			AuthorityInformationAccess aia = AuthorityInformationAccess.GetInstance(Asn1Object.FromByteArray(authorityInfoAccess.GetOctets()));
+			foreach (AccessDescription ad in aia.GetAccessDescriptions())
+			{
+				if (ad.AccessMethod.Equals(AccessDescription.IdADOcsp) && ad.AccessLocation.TagNo == GeneralName.UniformResourceIdentifier)
+				{
+					return DerIA5String.GetInstance(ad.AccessLocation.Name).GetString();
+				}
+			}
+			return null;
+		}
+
+		/// <summary>
 		/// 自己署名証明書であるか判定する
 		/// </summary>
 		/// <param name="argCertificate">証明書</param>
@@ -193,7 +217,7 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
 			}
 
 			// 対象者鍵IDが存在しない場合自己署名証明書ではない
-			byte[] argCertificateSubjectKeyIdentifier = MicX509Utils.GetKeyIdentifierOfSubject(argCertificate);
+			byte[] argCertificateSubjectKeyIdentifier = GartenixX509Utils.GetKeyIdentifierOfSubject(argCertificate);
 			if (argCertificateSubjectKeyIdentifier == null)
 			{
 				// 対象者鍵IDが見つからない場合は自己署名証明書でない
@@ -201,7 +225,7 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
 			}
 
 			// 発行者鍵IDがない場合は自己署名証明書である
-			byte[] authorityKeyIdentifier = MicX509Utils.GetKeyIdentifierOfAuthority(argCertificate);
+			byte[] authorityKeyIdentifier = GartenixX509Utils.GetKeyIdentifierOfAuthority(argCertificate);
 			if (authorityKeyIdentifier == null)
 			{
 				return true;
