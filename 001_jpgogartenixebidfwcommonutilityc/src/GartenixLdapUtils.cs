@@ -80,9 +80,7 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
 
             //CA証明書を返却
             ICollection<byte[]> caCertCandidates = new List<byte[]>();
-            // The indexer throws KeyNotFoundException when GetAttributes found no entry and
-            // returned an empty dictionary.
-            PropertyValueCollection pvcCa = response[PkiCaCa];
+            PropertyValueCollection pvcCa = response.ContainsKey(PkiCaCa) ? response[PkiCaCa] : null;
             if (pvcCa != null)
             {
                 foreach (byte[] caCert in pvcCa)

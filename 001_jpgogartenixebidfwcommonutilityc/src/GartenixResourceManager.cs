@@ -112,6 +112,7 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
 				}
 				// ロガーにAppenderを追加する
 				ld.AddAppender(rfaLog);
+				ld.Repository.Configured = true;
 			}
 			catch (Exception)
 			{
