@@ -209,7 +209,7 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
                 Uri uri = new Uri(argProviderUrl);
 
                 //認証は行わない
-                root = new DirectoryEntry(uri.Scheme.ToUpper() + "://" + uri.Host + "/" + argName, "", "", AuthenticationTypes.None);
+                root = new DirectoryEntry(uri.Scheme.ToUpper() + "://" + uri.Authority + "/" + argName, "", "", AuthenticationTypes.None);
 
                 //DirectoryEntry クラスで参照を追跡するために必要な ReferralChasing プロパティ を指定
                 DirectorySearcher searcher = new DirectorySearcher(root)

@@ -62,10 +62,13 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
 				// AuthorityInfoAccessからOCSP_URLを取得する
 				if (GartenixX509Utils.GetOcspUrl(argCert) != null)
 				{
-					// OCSPで失効情報を検索する
+					// OCSPで失効情報を検索する（検証できなかった場合は、CRLで検証する）
 					bool result = VerifyRevocationOcsp(argCert);
-					GartenixX509Utils.LogExiting(ClassName, methodNanme, result.ToString().ToLower());
-					return result;
+					if (result)
+					{
+						GartenixX509Utils.LogExiting(ClassName, methodNanme, result.ToString().ToLower());
+						return result;
+					}
 				}
 			}
 
@@ -143,13 +146,13 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
 
 		/// <summary>
 		/// OCSPレスポンダによる証明書の失効検証を行います。
-		/// OCSPによる失効検証は行わず、常にtrueを返します。
+		/// OCSPによる失効検証は行わないため、常にfalse（検証できない）を返します。
 		/// </summary>
 		/// <param name="argCert">検証対象の証明書</param>
-		/// <returns>true</returns>
+		/// <returns>false</returns>
 		protected bool VerifyRevocationOcsp(X509Certificate argCert)
 		{
-			return true;
+			return false;
 		}
 
 		/// <summary>

@@ -522,7 +522,7 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
             {
                 // The PIN unlocks the PKCS#12 file, and a wrong PIN shows up as an IOException
                 // while it is read.
-                using (FileStream f = new FileStream(GetP12FileName(), FileMode.Open))
+                using (FileStream f = new FileStream(GetP12FileName(), FileMode.Open, FileAccess.Read, FileShare.Read))
                     return new Pkcs12Store(f, argPin.ToCharArray());
             }
             catch (IOException e)

@@ -30,6 +30,9 @@ namespace Security.Tests
         public readonly string CrlUrl;
         private readonly SecureRandom random = new SecureRandom();
         private readonly HttpListener listener = new HttpListener();
+        /// <summary>Where ldap.providerUrl points: no directory server answers there.</summary>
+        public readonly TcpListener Ldap = new TcpListener(IPAddress.Loopback, 0);
+        public int LdapConnections;
         private long serial = 1;
 
         public LorroTraFixture()
@@ -37,6 +40,8 @@ namespace Security.Tests
             Environment.SetEnvironmentVariable("PROGRAMDATA", Path.Combine(Root, "ProgramData"));
             Environment.SetEnvironmentVariable("USERPROFILE", Path.Combine(Root, "home"));
             Directory.CreateDirectory(Path.Combine(Root, "home", "trustCerts"));
+            Ldap.Start();
+            new Thread(AcceptLdap) { IsBackground = true }.Start();
             WriteSettings("P12FileName=user.p12");
 
             AsymmetricCipherKeyPair caKey = NewKey(), otherKey = NewKey();
@@ -81,7 +86,7 @@ namespace Security.Tests
             string dir = Path.Combine(Root, "ProgramData", "ebid", "CoreRelay", "wrapper");
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "LorroTraCoreRelay.properties"),
-                "log.level=Info\n" + p12FileNameLine + "\ncrl.connectTimeout=10\nldap.connectTimeout=10\nldap.providerUrl=ldap://localhost\n");
+                "log.level=Info\n" + p12FileNameLine + "\ncrl.connectTimeout=10\nldap.connectTimeout=10\nldap.providerUrl=ldap://127.0.0.1:" + ((IPEndPoint)Ldap.LocalEndpoint).Port + "\n");
         }
 
         public X509Certificate Issue(string subject, AsymmetricKeyParameter subjectKey, string issuer, AsymmetricCipherKeyPair issuerKey, DateTime notAfter, bool isCa, Asn1Encodable authorityInfoAccess = null)
@@ -134,9 +139,28 @@ namespace Security.Tests
             }
         }
 
+        /// <summary>Counts each connection to ldap.providerUrl's port and closes it at once.</summary>
+        private void AcceptLdap()
+        {
+            try
+            {
+                while (true)
+                {
+                    TcpClient client = Ldap.AcceptTcpClient();
+                    Interlocked.Increment(ref LdapConnections);
+                    client.Close();
+                }
+            }
+            catch (Exception)
+            {
+                // The listener was stopped.
+            }
+        }
+
         public void Dispose()
         {
             listener.Close();
+            Ldap.Stop();
             Directory.Delete(Root, true);
         }
     }

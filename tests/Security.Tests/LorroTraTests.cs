@@ -33,6 +33,11 @@ namespace Security.Tests
         public void L1_GetCertificate_ReturnsCertificateOfKeyEntry()
         {
             Assert.Equal(pki.User.GetEncoded(), utils.GetCertificate(Pin, 0));
+            // Another reader holds the file open, as a second call loading it at the same time does.
+            using (File.OpenRead(Path.Combine(pki.Root, "home", "user.p12")))
+            {
+                Assert.Equal(pki.User.GetEncoded(), utils.GetCertificate(Pin, 0));
+            }
         }
 
         [Fact]
@@ -110,7 +115,11 @@ namespace Security.Tests
         [Fact]
         public void L9_VerifyCert_WithoutCrlUrl_NoDirectoryServer_IsCertificateIOError()
         {
+            int connections = pki.LdapConnections;
+
             Assert.Throws<EbCertificateIOException>(() => utils.VerifyCert(pki.User.GetEncoded(), null));
+            // The directory was asked at the port that ldap.providerUrl names.
+            Assert.True(pki.LdapConnections > connections);
         }
 
         [Fact]
