@@ -48,13 +48,17 @@ namespace Security.Tests
             Assert.Equal(new[] { "msiexec /i " + Path.Combine(dir, "plugin.msi"), "program.exe" }, Log());
         }
 
-        [Fact]
-        public void P2_OlderPluginInstalled_ReinstallsAndSkipsCurrentProgram()
+        [Theory]
+        [InlineData("1.2.0.1", "1.2.0.0")]
+        // Versions compare by number: 10.0 is newer than 9.0.
+        [InlineData("10.0.0.0", "9.0.0.0")]
+        public void P2_OlderPluginInstalled_ReinstallsAndSkipsCurrentProgram(string bundledVersion, string installedVersion)
         {
             File.WriteAllText(Path.Combine(dir, "plugin.msi"), "msi");
             string program = MakeInstaller("program.exe", 0);
             Installer installer = NewInstaller(Path.Combine(dir, "plugin.msi"), program);
-            Register(installer.bhoDiaplayName, "1.2.0.0", "Publisher");
+            installer.bhoDiaplayVersion = bundledVersion;
+            Register(installer.bhoDiaplayName, installedVersion, "Publisher");
             Register(installer.ebidDiaplayName, "2.3.0000", "Publisher");
 
             installer.execInstall();

@@ -58,8 +58,8 @@ namespace EpsBHOInstaller
                 }
             }
 
-            bool isBhoNew = (this.bhoDiaplayVersion.CompareTo(installedBHOVersion) > 0);
-            bool isEbidNew = ebidInstallFlag && (this.ebidDiaplayVersion.CompareTo(installedEBIDVersion) > 0);
+            bool isBhoNew = (compareVersion(this.bhoDiaplayVersion, installedBHOVersion) > 0);
+            bool isEbidNew = ebidInstallFlag && (compareVersion(this.ebidDiaplayVersion, installedEBIDVersion) > 0);
 
             if (!isBhoNew && !isEbidNew)
             {
@@ -156,7 +156,9 @@ namespace EpsBHOInstaller
                             app.DisplayVersion = GetValue(r, "DisplayVersion");
                             app.Publisher = GetValue(r, "Publisher");
                             list.Add(app);
+                            r.Close();
                         }
+                        regInstalled.Close();
                     }
                 }
                 appList = list;
@@ -179,6 +181,20 @@ namespace EpsBHOInstaller
 
         }
         
+        /// <summary>
+        /// Versions compare part by part as numbers (10.0 is newer than 9.0); one that is not a
+        /// version, such as "" for nothing installed, compares as text.
+        /// </summary>
+        private static int compareVersion(string version, string other)
+        {
+            Version v1, v2;
+            if (Version.TryParse(version, out v1) && Version.TryParse(other, out v2))
+            {
+                return v1.CompareTo(v2);
+            }
+            return version.CompareTo(other);
+        }
+
         public string getInstalledVersion(string appName, string publisher) {
             List<UninstallApp> list = getUninstallAppList().Where(
                 x => x.DisplayName.Equals(appName) && x.Publisher.Equals(publisher)
