@@ -68,18 +68,18 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
          * 
          * @param argEeCertificate 検証対象証明書（エンドエンティティ証明書）
          * @param argCrlUrl        CRL配布点
-         * @return Mic証明書チェーンの初期化を行ったMicCertStoreのインスタンス
+         * @return Mic証明書チェーンの初期化を行ったGartenixCertStoreのインスタンス
          * @throws FileNotFoundException CA 証明書を含む証明書ストア作成のために指定した ディレクトリが存在しない場合、もしくは、指定した ディレクトリ配下にCA証明書が格納されていなかった場合
          * @throws CertStoreException    CertStore の作成に失敗した場合
          */
         public static GartenixCertStore GetInstance(X509Certificate argEeCertificate, string argCrlUrl)
         {
-            GartenixCertStore mcs = new GartenixCertStore(argEeCertificate, argCrlUrl);
+            GartenixCertStore store = new GartenixCertStore(argEeCertificate, argCrlUrl);
             // Init must run before the instance is handed out, because GetEeIssuerCertificate and
             // FindCaCertificate read certStore without a null check.
-            mcs.Init();
+            store.Init();
 
-            return mcs;
+            return store;
         }
 
         /**

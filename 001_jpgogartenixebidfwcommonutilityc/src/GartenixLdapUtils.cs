@@ -39,9 +39,9 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
         private ILog logger = GartenixResourceManager.GetLogger();
 
         /**
-         * GartenixLDAPUtilsクラスのインスタンスを返す。
+         * GartenixLdapUtilsクラスのインスタンスを返す。
          * 
-         * @return GartenixLDAPUtilsクラスのインスタンス
+         * @return GartenixLdapUtilsクラスのインスタンス
          */
         public static GartenixLdapUtils GetInstance()
         {

@@ -50,8 +50,8 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
 		/// <exception cref="System.Exception">処理中に予期しない例外が発生した場合。</exception>
 		public bool VerifyCert(X509Certificate argCert, String argUrlPoint)
 		{
-			string methodNanme = "VerifyCert(byte[], string)";
-			GartenixX509Utils.LogEntering(ClassName, methodNanme, argCert.SubjectDN + ", " + argUrlPoint);
+			string methodName = "VerifyCert(byte[], string)";
+			GartenixX509Utils.LogEntering(ClassName, methodName, argCert.SubjectDN + ", " + argUrlPoint);
 			
 			GartenixCertStore store = GartenixCertStore.GetInstance(argCert, argUrlPoint);
 			VerifyIssuer(argCert, store);
@@ -66,7 +66,7 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
 					bool result = VerifyRevocationOcsp(argCert);
 					if (result)
 					{
-						GartenixX509Utils.LogExiting(ClassName, methodNanme, result.ToString().ToLower());
+						GartenixX509Utils.LogExiting(ClassName, methodName, result.ToString().ToLower());
 						return result;
 					}
 				}
@@ -77,7 +77,7 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
 			VerifyCrlIssuer(crl, store);
 			VerifyRevocation(argCert, crl);
 
-			GartenixX509Utils.LogExiting(ClassName, methodNanme, "true");
+			GartenixX509Utils.LogExiting(ClassName, methodName, "true");
 			return true;
 		}
 

@@ -17,7 +17,7 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
 		/// <summary>
 		/// クラス名
 		/// </summary>
-		private const string ClassName = "MicLdapUtils";
+		private const string ClassName = "GartenixX509Utils";
 
 		/// <summary>
 		/// MIC資源マネージャの取得
@@ -217,8 +217,8 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
 			}
 
 			// 対象者鍵IDが存在しない場合自己署名証明書ではない
-			byte[] argCertificateSubjectKeyIdentifier = GartenixX509Utils.GetKeyIdentifierOfSubject(argCertificate);
-			if (argCertificateSubjectKeyIdentifier == null)
+			byte[] subjectKeyIdentifier = GartenixX509Utils.GetKeyIdentifierOfSubject(argCertificate);
+			if (subjectKeyIdentifier == null)
 			{
 				// 対象者鍵IDが見つからない場合は自己署名証明書でない
 				return false;
@@ -231,7 +231,7 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
 				return true;
 			}
 			// 発行者鍵ID=対象者鍵ID　であれば自己署名証明書である
-			if (argCertificateSubjectKeyIdentifier.SequenceEqual(authorityKeyIdentifier))	
+			if (subjectKeyIdentifier.SequenceEqual(authorityKeyIdentifier))	
 			{
 				return true;
 			}

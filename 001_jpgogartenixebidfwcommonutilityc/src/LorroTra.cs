@@ -501,10 +501,10 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
             }
 
             bool verifyResult = false;
-            GartenixVerifyCert mvc = new GartenixVerifyCert();
+            GartenixVerifyCert verifier = new GartenixVerifyCert();
             // Chain and revocation checks are left to GartenixVerifyCert; this method only parses
             // and checks the validity period.
-            verifyResult = mvc.VerifyCert(cert, argUrlPoint);
+            verifyResult = verifier.VerifyCert(cert, argUrlPoint);
 
             GartenixX509Utils.LogExiting(ClassName, method, verifyResult.ToString());
 
