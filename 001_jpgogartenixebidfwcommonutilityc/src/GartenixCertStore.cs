@@ -421,7 +421,7 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
                 // like a web error.
                 if (e is FileNotFoundException)
                 {
-                    throw (FileNotFoundException)e;
+                    throw e;
                 }
                 else
                 {
@@ -515,7 +515,7 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
             selector.Subject = argIssuerX500Principal;
             selector.SubjectKeyIdentifier = subjectKeyIdent.GetDerEncoded();
             // The search conditions are formatted only when debug logging is on.
-            if (logger.IsDebugEnabled == true)
+            if (logger.IsDebugEnabled)
             {
                 StringBuilder sb = new StringBuilder();
                 sb.Append("CA証明書検索条件 :");

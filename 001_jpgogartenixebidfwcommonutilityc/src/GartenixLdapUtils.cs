@@ -198,7 +198,7 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
         {
             // The attribute array is concatenated as an object, so the log shows its type name,
             // not the IDs.
-            logger.Info("LDAP通信: " + argProviderUrl + ", " + argName.ToString() + ", " + argAttrIds);
+            logger.Info("LDAP通信: " + argProviderUrl + ", " + argName + ", " + argAttrIds);
 
             Dictionary<string, PropertyValueCollection> response = new Dictionary<string, PropertyValueCollection>();
 

@@ -191,16 +191,15 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
                 throw new jp.or.telredor.ebidfw.common.exception.NoSuchAlgorithmException("アルゴリズム名が不正です。" + argAlgorithm);
             }
 
-            // The mode is always CBC with PKCS#5 padding, so the output is padded to whole 16-byte
-            // blocks: 20 bytes in gives 32 bytes out.
-            string cAlgorithm = AesCbcPKCS5;
             byte[] retBytes = null;
 
             IBufferedCipher cipher = null;
 
             try
             {
-                cipher = CipherUtilities.GetCipher(cAlgorithm);
+                // The mode is always CBC with PKCS#5 padding, so the output is padded to whole
+                // 16-byte blocks: 20 bytes in gives 32 bytes out.
+                cipher = CipherUtilities.GetCipher(AesCbcPKCS5);
                 // The key length picks AES-128, 192 or 256 (16, 24 or 32 bytes); any other length
                 // fails here.
                 ParametersWithIV parameterIV = new ParametersWithIV(new KeyParameter(argKey), argIV);
@@ -208,7 +207,7 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
             }
             catch (Exception e)
             {
-                throw new jp.or.telredor.ebidfw.common.exception.InvalidKeyException(cAlgorithm, e);
+                throw new jp.or.telredor.ebidfw.common.exception.InvalidKeyException(AesCbcPKCS5, e);
             }
 
             try
@@ -245,14 +244,13 @@ namespace jp.go.gartenix.ebidfw.common.utility.crypto
                 throw new jp.or.telredor.ebidfw.common.exception.NoSuchAlgorithmException("アルゴリズム名が不正です。" + argAlgorithm);
             }
 
-            string cAlgorithm = AesCbcPKCS5;
             byte[] retBytes = null;
 
             IBufferedCipher cipher = null;
 
             try
             {
-                cipher = CipherUtilities.GetCipher(cAlgorithm);
+                cipher = CipherUtilities.GetCipher(AesCbcPKCS5);
                 ParametersWithIV parameterIV = new ParametersWithIV(new KeyParameter(argKey), argIV);
                 cipher.Init(false, parameterIV);
             }

@@ -80,7 +80,7 @@ namespace EpsBHOInstaller
             // non-zero exit code or the -1 from a caught error stops it.
             if (isEbidNew && bhoStatus == 0)
             {
-                bhoStatus = execInstaller(ebidInstallerPath, false);
+                execInstaller(ebidInstallerPath, false);
             }
 
         }
@@ -121,7 +121,7 @@ namespace EpsBHOInstaller
             }
             catch (Exception e)
             {
-                System.Windows.Forms.MessageBox.Show("エラーが発生しました。\n" + e.Message, "エラー", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show("エラーが発生しました。\n" + e.Message, "エラー", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 // -1 sets this apart from a normal exit code, and the caller treats any non-zero
                 // value as a failure.
                 return -1;
