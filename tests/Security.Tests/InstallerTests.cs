@@ -10,7 +10,7 @@ using Xunit;
 namespace Security.Tests
 {
     /// <summary>
-    /// Jobs P1, P2 and P5 through Installer.execInstall, with Uninstall entries in Mono's registry
+    /// Installer.execInstall as the launcher runs it, with Uninstall entries in Mono's registry
     /// and installers that the test makes. msiexec is the stand-in in stubs/, on PATH.
     /// </summary>
     public class InstallerTests : IDisposable
@@ -37,7 +37,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void P1_NothingInstalled_RunsMsiexecWithFullPathThenProgramInstaller()
+        public void NothingInstalled_RunsMsiexecWithFullPathThenProgramInstaller()
         {
             File.WriteAllText(Path.Combine(dir, "plugin.msi"), "msi");
             MakeInstaller("program.exe", 0);
@@ -52,7 +52,7 @@ namespace Security.Tests
         [InlineData("1.2.0.1", "1.2.0.0")]
         // Versions compare by number: 10.0 is newer than 9.0.
         [InlineData("10.0.0.0", "9.0.0.0")]
-        public void P2_OlderPluginInstalled_ReinstallsAndSkipsCurrentProgram(string bundledVersion, string installedVersion)
+        public void OlderPluginInstalled_ReinstallsAndSkipsCurrentProgram(string bundledVersion, string installedVersion)
         {
             File.WriteAllText(Path.Combine(dir, "plugin.msi"), "msi");
             string program = MakeInstaller("program.exe", 0);
@@ -67,7 +67,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void P5_FirstInstallerFails_SecondIsNotRun()
+        public void FirstInstallerFails_SecondIsNotRun()
         {
             Installer installer = NewInstaller(MakeInstaller("first.exe", 3), MakeInstaller("second.exe", 0));
 

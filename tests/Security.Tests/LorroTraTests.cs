@@ -14,7 +14,7 @@ using Xunit;
 namespace Security.Tests
 {
     /// <summary>
-    /// Jobs L1–L10 through LorroTra, created as its host creates it, and their error paths.
+    /// Every call of LorroTra, created as its host creates it, and the error paths they check.
     /// </summary>
     public class LorroTraTests : IClassFixture<LorroTraFixture>
     {
@@ -30,7 +30,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void L1_GetCertificate_ReturnsCertificateOfKeyEntry()
+        public void GetCertificate_ReturnsCertificateOfKeyEntry()
         {
             Assert.Equal(pki.User.GetEncoded(), utils.GetCertificate(Pin, 0));
             // Another reader holds the file open, as a second call loading it at the same time does.
@@ -41,7 +41,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void L2_Sign_SignsWithKeyFromPkcs12File()
+        public void Sign_SignsWithKeyFromPkcs12File()
         {
             byte[] signature = utils.Sign(Data, Pin, 0, "SHA256WITHRSA");
 
@@ -52,7 +52,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void L3_Verify_AcceptsOnlyMatchingData()
+        public void Verify_AcceptsOnlyMatchingData()
         {
             ISigner signer = SignerUtilities.GetSigner("SHA256WITHRSA");
             signer.Init(true, pki.UserKey.Private);
@@ -64,7 +64,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void L4_EncryptDecrypt_AesCbcPkcs5RoundTrip()
+        public void EncryptDecrypt_AesCbcPkcs5RoundTrip()
         {
             byte[] key = new byte[16], iv = new byte[16], plain = new byte[20];
             new Random(1).NextBytes(key);
@@ -84,14 +84,14 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void L5_GetDigest_Sha256()
+        public void GetDigest_Sha256()
         {
             Assert.Equal("BA7816BF8F01CFEA414140DE5DAE2223B00361A396177A9CB410FF61F20015AD",
                 BitConverter.ToString(utils.GetDigest(Data, "SHA256")).Replace("-", ""));
         }
 
         [Fact]
-        public void L6_GetSymmetricKey_RandomKeysOfRequestedLength()
+        public void GetSymmetricKey_RandomKeysOfRequestedLength()
         {
             byte[] aes = utils.GetSymmetricKey("AES", 256);
 
@@ -101,19 +101,19 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void L7_GetVersion()
+        public void GetVersion_Is90003()
         {
             Assert.Equal(90003, utils.GetVersion());
         }
 
         [Fact]
-        public void L8_VerifyCert_TrustedIssuerAndCrlOverHttp()
+        public void VerifyCert_TrustedIssuerAndCrlOverHttp()
         {
             Assert.True(utils.VerifyCert(pki.User.GetEncoded(), pki.CrlUrl));
         }
 
         [Fact]
-        public void L9_VerifyCert_WithoutCrlUrl_NoDirectoryServer_IsCertificateIOError()
+        public void VerifyCert_WithoutCrlUrl_NoDirectoryServer_IsCertificateIOError()
         {
             int connections = pki.LdapConnections;
 
@@ -123,7 +123,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void L10_Log_WritesCallsAtConfiguredLevel()
+        public void Log_WritesCallsAtConfiguredLevel()
         {
             utils.GetDigest(Data, "SHA256");
             utils.Encrypt(Data, new byte[16], new byte[16], "AES");
