@@ -93,6 +93,7 @@ namespace Security.Tests
         {
             string path = Path.Combine(dir, name);
             File.WriteAllText(path, "#!/bin/sh\necho " + name + " >> installers.log\nexit " + exitCode + "\n");
+            // Mono takes the upper 16 bits as the Unix mode: 0x1ED is rwxr-xr-x.
             File.SetAttributes(path, (FileAttributes)unchecked((int)0x80000000 | (0x1ED << 16)));
             return path;
         }

@@ -159,7 +159,7 @@ namespace Security.Tests
         public void VerifyCertErrors_RevokedExpiredAndUntrustedIssuer()
         {
             Assert.Throws<EbEncryptionCRLException>(() => utils.VerifyCert(pki.Revoked.GetEncoded(), pki.CrlUrl));
-            Assert.Throws<jp.or.telredor.ebidfw.common.exception.CertificateExpiredException>(() => utils.VerifyCert(pki.Expired.GetEncoded(), pki.CrlUrl));
+            Assert.Throws<CertificateExpiredException>(() => utils.VerifyCert(pki.Expired.GetEncoded(), pki.CrlUrl));
             Assert.Throws<FileNotFoundException>(() => utils.VerifyCert(pki.Untrusted.GetEncoded(), pki.CrlUrl));
         }
 
